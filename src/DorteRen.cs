@@ -126,6 +126,8 @@ namespace DorteRen
         }
     }
 
+    public sealed record SafeOptions;
+
     public sealed record RenameRequest
     {
         [JsonPropertyName("file_id")]

@@ -56,7 +56,7 @@ public sealed class DorteRenAccountClient
         // Redirects are not followed, so a 3xx response fails the success check instead of being
         // chased.
         var handler = new HttpClientHandler { AllowAutoRedirect = false };
-        http = new HttpClient(handler) { BaseAddress = new Uri("https://www.account-service.example/"), Timeout = TimeSpan.FromSeconds(30) };
+        http = new HttpClient(handler) { BaseAddress = new Uri(Environment.GetEnvironmentVariable("DORTEREN_ACCOUNT_URL") ?? "https://www.account-service.example/"), Timeout = TimeSpan.FromSeconds(30) };
         file = Path.Combine(AppPaths.DataDirectory, "membership.protected"); access = refresh = ""; install=Guid.NewGuid().ToString("N"); pendingOrder="";
         if (!File.Exists(file)) return;
         try
@@ -86,7 +86,7 @@ public sealed class DorteRenAccountClient
         {
             state = RandomToken(); verifier = RandomToken(); redirect = callback; pendingUntil=DateTimeOffset.UtcNow.AddMinutes(10);
             var challenge = Base64(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
-            var url = "https://www.account-service.example/auth/desktop?code_challenge_method=S256&lang=en&code_challenge=" + challenge + "&state=" + state+"&redirect_uri="+Uri.EscapeDataString(callback)+"&device_name="+Uri.EscapeDataString(Environment.MachineName);
+            var url = http.BaseAddress + "auth/desktop?code_challenge_method=S256&lang=en&code_challenge=" + challenge + "&state=" + state+"&redirect_uri="+Uri.EscapeDataString(callback)+"&device_name="+Uri.EscapeDataString(Environment.MachineName);
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
         finally { gate.Release(); }
