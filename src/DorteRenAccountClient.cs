@@ -74,18 +74,18 @@ public sealed class DorteRenAccountClient
         }
         catch { access = refresh = ""; }
     }
-    static string RandomToken() => Base64(RandomNumberGenerator.GetBytes(32));
+    static string RandomToken() => Base64Url(RandomNumberGenerator.GetBytes(32));
     /// <summary>
     /// Base64url without padding, as PKCE requires: 32 random bytes give a 43-character token.
     /// </summary>
-    static string Base64(byte[] bytes)=>Convert.ToBase64String(bytes).TrimEnd('=').Replace('+','-').Replace('/','_');
+    static string Base64Url(byte[] bytes)=>Convert.ToBase64String(bytes).TrimEnd('=').Replace('+','-').Replace('/','_');
     public async Task BeginAsync(string callback)
     {
         await gate.WaitAsync();
         try
         {
             state = RandomToken(); verifier = RandomToken(); redirect = callback; pendingUntil=DateTimeOffset.UtcNow.AddMinutes(10);
-            var challenge = Base64(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+            var challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
             var url = http.BaseAddress + "auth/desktop?code_challenge_method=S256&lang=en&code_challenge=" + challenge + "&state=" + state+"&redirect_uri="+Uri.EscapeDataString(callback)+"&device_name="+Uri.EscapeDataString(Environment.MachineName);
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
