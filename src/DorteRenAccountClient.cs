@@ -133,7 +133,7 @@ public sealed class DorteRenAccountClient
         try { return await SendAsync(path, body, true); }
         catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized && refresh != "")
         {
-            var tokens = await SendAsync("api/v1/auth/refresh", new { refresh_token = refresh }, false); SaveTokens(tokens);
+            SaveTokens(await SendAsync("api/v1/auth/refresh", new { refresh_token = refresh }, false));
             return await SendAsync(path, body, true);
         }
     }
